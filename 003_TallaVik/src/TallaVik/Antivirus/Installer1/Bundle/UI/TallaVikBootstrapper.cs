@@ -355,7 +355,7 @@ namespace TallaVik.Antivirus.Installer1.Bundle.UI
       {
          switch (payload.Action)
          {
-            case Enums.InstallerActionType.BeginActionStart:
+            case Enums.InstallerActionType.Preparing:
                // Only raises the bar to the closing-app point when it is still at or below it, so
                // a late begin message does not push progress back.
                if (OverallPercentage <= CustomActionClosingAppStartPoint)
@@ -366,7 +366,7 @@ namespace TallaVik.Antivirus.Installer1.Bundle.UI
                }
                break;
 
-            case Enums.InstallerActionType.BeginDownload:
+            case Enums.InstallerActionType.Downloading:
                View.ProgressText.Text = "Downloading TallaVik";
                if (payload.Percentage >= 0)
                {
@@ -381,29 +381,29 @@ namespace TallaVik.Antivirus.Installer1.Bundle.UI
                }
                break;
 
-            case Enums.InstallerActionType.BeginInstall:
+            case Enums.InstallerActionType.Installing:
                View.ProgressText.Text = "Registering components";
                // Unlike the download case, these steps assign the point outright, so the bar can
                // move backwards if messages arrive out of order.
                OverallPercentage = CustomActionInstallingStartPoint;
                break;
 
-            case Enums.InstallerActionType.BeginRunning:
+            case Enums.InstallerActionType.Starting:
                View.ProgressText.Text = "Running TallaVik";
                OverallPercentage = CustomActionRunningStartPoint;
                break;
 
-            case Enums.InstallerActionType.BeginUninstallation:
+            case Enums.InstallerActionType.Uninstalling:
                View.ProgressText.Text = "Uninstalling main application";
                OverallPercentage = CustomActionUninstallingStartPoint;
                break;
 
-            case Enums.InstallerActionType.BeginClosingByUser:
+            case Enums.InstallerActionType.ClosingApp:
                View.ProgressText.Text = "Closing TallaVik";
                OverallPercentage = CustomActionClosingAppStartPoint;
                break;
 
-            case Enums.InstallerActionType.BeginUninstallingSdk:
+            case Enums.InstallerActionType.UninstallingSdk:
                View.ProgressText.Text = "Uninstalling protection component";
                OverallPercentage = CustomActionUninstallingSdkStartPoint;
                break;
