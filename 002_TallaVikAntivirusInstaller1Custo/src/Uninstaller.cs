@@ -62,7 +62,7 @@ namespace TallaVik.Antivirus.Installer1.CustomActions
             this.registryService = registryService;
         }
 
-        public async Task<WindowsInstaller.ActionResult> UninstallAsync(bool isRollback)
+        public async Task<WindowsInstaller.ActionResult> UninstallAsync(bool isReinstall)
         {
             var result = true;
 
@@ -70,9 +70,9 @@ namespace TallaVik.Antivirus.Installer1.CustomActions
             {
                 session.SendActionData(InstallerActionType.Uninstalling);
 
-                // Cancellation is checked only on a normal uninstall. A rollback always goes on
+                // Cancellation is checked only on a normal uninstall. A reinstall's cleanup always goes on
                 // with the removal.
-                if (!isRollback && session.IsInstallationCancelled())
+                if (!isReinstall && session.IsInstallationCancelled())
                 {
                     logger?.LogInformation("Uninstalling is cancelled by user");
 

@@ -37,7 +37,7 @@ namespace TallaVik.Antivirus.Installer1.CustomActions.Helpers
 
             // The event is manual-reset and starts unsignaled. If the name already exists, the
             // existing object and its ACL are returned and the security argument has no effect.
-            var handle = new EventWaitHandle(false, EventResetMode.ManualReset, name, out var createdNew, security);
+            var handle = EventWaitHandleAcl.Create(false, EventResetMode.ManualReset, name, out var createdNew, security);
 
             if (!createdNew)
             {
