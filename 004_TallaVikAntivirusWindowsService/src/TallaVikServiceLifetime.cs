@@ -1,3 +1,4 @@
+using System.ServiceProcess;
 using TallaVik.Antivirus.WindowsService.Services;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Hosting.WindowsServices;
@@ -37,6 +38,23 @@ public class TallaVikServiceLifetime : WindowsServiceLifetime
         _appUpdateService = appUpdate;
         _sdkManagementService = sdkManagement;
         _logger = logger;
+        // Session logons reach OnSessionChange only when this is set before the service starts.
+        CanHandleSessionChangeEvent = true;
+    }
+
+    /// <summary>
+    /// A user signing in gets the app registration checked and repaired in the new session.
+    /// </summary>
+    protected override void OnSessionChange(SessionChangeDescription changeDescription)
+    {
+        if (changeDescription.Reason == SessionChangeReason.SessionLogon)
+        {
+            // Runs in the background so the control handler returns at once; the repair logs its
+            // own failures.
+            Task.Run(() => _appUpdateService.RepairRegistrationAsync(changeDescription.SessionId));
+        }
+
+        base.OnSessionChange(changeDescription);
     }
 
     protected override void OnCustomCommand(int command)

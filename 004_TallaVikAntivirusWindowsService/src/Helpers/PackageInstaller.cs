@@ -1,6 +1,10 @@
 using Microsoft.Extensions.Logging;
+using System.Diagnostics;
 using System.Runtime.InteropServices;
+using System.Security.Principal;
 using System.Text.RegularExpressions;
+using TallaVik.Antivirus.WindowsService.Enums;
+using Windows.Management.Deployment;
 
 // ReSharper disable InconsistentNaming
 
@@ -21,6 +25,11 @@ namespace TallaVik.Antivirus.WindowsService.Helpers
         private const string UpdaterExeName = "TallaVik.Updater.exe";
         private const string AddPackageCommand = "add";
         private const string RemovePackageCommand = "remove";
+        /// <summary>
+        /// The updater's own failure codes: a usage error, and a failed deployment.
+        /// </summary>
+        private const uint UpdaterUsageError = 1;
+        private const uint UpdaterFailed = 2;
 
         [DllImport("wtsapi32.dll", SetLastError = true)]
         private static extern bool WTSQueryUserToken(uint sessionId, out IntPtr phToken);
@@ -121,6 +130,87 @@ namespace TallaVik.Antivirus.WindowsService.Helpers
             return RunUpdaterAsActiveUser(arguments, logger);
         }
 
+        /// <summary>
+        /// Registers the package for the user of <paramref name="userToken"/>: the updater runs with
+        /// that token. No start, or one of the updater's failure codes, is a failure; any other exit
+        /// code (a killed or crashed updater) leaves the outcome unknown.
+        /// </summary>
+        public static PackageRegistrationResult AddPackage(string packagePath, string externalLocation, nint userToken, ILogger logger)
+        {
+            var arguments = $"{AddPackageCommand} {QuoteArgument(packagePath)} {QuoteArgument(externalLocation)}";
+            return RunUpdater(userToken, arguments, logger) switch
+            {
+                0 => PackageRegistrationResult.Registered,
+                null or UpdaterUsageError or UpdaterFailed => PackageRegistrationResult.Failed,
+                _ => PackageRegistrationResult.Unknown,
+            };
+        }
+
+        /// <summary>
+        /// True when the package of that name and version is registered for the user, false when not,
+        /// null when the registrations cannot be read.
+        /// </summary>
+        public static bool? IsRegistered(string name, string version, nint userToken, ILogger logger)
+            => CheckRegistration(name, version, userToken, logger) is { } state
+                ? state == PackageRegistrationState.Current
+                : null;
+
+        /// <summary>
+        /// Reads the registrations of the user of <paramref name="userToken"/>, by the token's SID, and
+        /// matches them on the package identity name. Current needs the expected version in a
+        /// state Windows reports as intact. Null when they cannot be read.
+        /// </summary>
+        public static PackageRegistrationState? CheckRegistration(string name, string version, nint userToken, ILogger logger)
+        {
+            try
+            {
+                using var identity = new WindowsIdentity(userToken);
+                var packages = new PackageManager().FindPackagesForUser(identity.User!.Value)
+                    .Where(package => string.Equals(package.Id.Name, name, StringComparison.OrdinalIgnoreCase))
+                    .ToList();
+                if (packages.Count == 0)
+                    return PackageRegistrationState.Absent;
+
+                return packages.Any(package => FormatVersion(package.Id.Version) == version && package.Status.VerifyIsOK())
+                    ? PackageRegistrationState.Current
+                    : PackageRegistrationState.Outdated;
+            }
+            catch (Exception ex)
+            {
+                logger.LogWarning(ex, "Failed to read the registrations of package {Name}", name);
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Waits, at most <paramref name="timeout"/>, for updater processes that are still running
+        /// (for example, started before the service restarted) to end.
+        /// </summary>
+        public static async Task WaitForRunningUpdatersAsync(TimeSpan timeout, ILogger logger)
+        {
+            var updaters = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(UpdaterExeName));
+            try
+            {
+                if (updaters.Length == 0)
+                    return;
+
+                logger.LogInformation("Waiting for {Count} running updater(s) to end", updaters.Length);
+                await Task.WhenAll(updaters.Select(updater => updater.WaitForExitAsync())).WaitAsync(timeout);
+            }
+            catch (TimeoutException)
+            {
+                logger.LogWarning("An updater is still running after {Timeout}; going on", timeout);
+            }
+            finally
+            {
+                foreach (var updater in updaters)
+                    updater.Dispose();
+            }
+        }
+
+        private static string FormatVersion(Windows.ApplicationModel.PackageVersion version)
+            => $"{version.Major}.{version.Minor}.{version.Build}.{version.Revision}";
+
         public static bool RemovePackage(string packageFamilyName, ILogger logger)
         {
             var arguments = $"{RemovePackageCommand} {QuoteArgument(packageFamilyName)}";
@@ -188,17 +278,6 @@ namespace TallaVik.Antivirus.WindowsService.Helpers
 
         private static bool RunUpdaterAsActiveUser(string arguments, ILogger logger)
         {
-            var serviceExePath = Environment.ProcessPath!;
-            // Two directory levels up: the service lives one folder below the updater.
-            var appPath = Path.GetDirectoryName(Path.GetDirectoryName(serviceExePath));
-            var updaterPath = Path.Combine(appPath!, UpdaterExeName);
-
-            if (!File.Exists(updaterPath))
-            {
-                logger.LogError("Updater not found by path {UpdaterPath}", updaterPath);
-                return false;
-            }
-
             uint userSessionId = GetActiveUserSessionId();
 
             // Without an interactive user session the updater cannot run, so the update is refused
@@ -220,60 +299,79 @@ namespace TallaVik.Antivirus.WindowsService.Helpers
                     return false;
                 }
 
-                var si = new STARTUPINFO();
-                si.cb = Marshal.SizeOf(si);
-                // The interactive desktop of the user session; a hidden window still needs a
-                // desktop to attach to.
-                si.lpDesktop = @"winsta0\default";
-                si.dwFlags = STARTF_USESHOWWINDOW;
-                si.wShowWindow = SW_HIDE;
-
-                var pi = new PROCESS_INFORMATION();
-                var cmdLine = $"\"{updaterPath}\" {arguments}";
-
-                logger.LogInformation($"Updater start in session: {userSessionId}. Command: {cmdLine}");
-
-                // The executable comes from the quoted first token of the command line; the
-                // working directory is the updater's folder and no handles are inherited.
-                bool result = CreateProcessAsUser(
-                    token,
-                    null,
-                    cmdLine,
-                    IntPtr.Zero,
-                    IntPtr.Zero,
-                    false,
-                    CREATE_NO_WINDOW,
-                    IntPtr.Zero,
-                    appPath,
-                    ref si,
-                    out pi);
-
-                if (result)
-                {
-                    // Blocks without timeout until the updater ends; a hung updater stalls this
-                    // call.
-                    WaitForSingleObject(pi.hProcess, INFINITE);
-                    GetExitCodeProcess(pi.hProcess, out uint exitCode);
-                    CloseHandle(pi.hProcess);
-                    CloseHandle(pi.hThread);
-
-                    // Only exit code 0 counts as success.
-                    if (exitCode == 0)
-                        return true;
-
-                    logger.LogError($"Updater exited wit code: {exitCode}");
-                    return false;
-                }
-
-                var win32Error = Marshal.GetLastWin32Error();
-                logger.LogError($"CreateProcessAsUser error. Win32: {win32Error}");
-                return false;
+                logger.LogInformation($"Updater start in session: {userSessionId}.");
+                // Only exit code 0 counts as success.
+                return RunUpdater(token, arguments, logger) == 0;
             }
             finally
             {
                 if (token != IntPtr.Zero)
                     CloseHandle(token);
             }
+        }
+
+        /// <summary>
+        /// Runs the updater with the user's token and waits for it. Returns its exit code, or null
+        /// when it did not start.
+        /// </summary>
+        private static uint? RunUpdater(IntPtr token, string arguments, ILogger logger)
+        {
+            var serviceExePath = Environment.ProcessPath!;
+            // Two directory levels up: the service lives one folder below the updater.
+            var appPath = Path.GetDirectoryName(Path.GetDirectoryName(serviceExePath));
+            var updaterPath = Path.Combine(appPath!, UpdaterExeName);
+
+            if (!File.Exists(updaterPath))
+            {
+                logger.LogError("Updater not found by path {UpdaterPath}", updaterPath);
+                return null;
+            }
+
+            var si = new STARTUPINFO();
+            si.cb = Marshal.SizeOf(si);
+            // The interactive desktop of the user session; a hidden window still needs a
+            // desktop to attach to.
+            si.lpDesktop = @"winsta0\default";
+            si.dwFlags = STARTF_USESHOWWINDOW;
+            si.wShowWindow = SW_HIDE;
+
+            var pi = new PROCESS_INFORMATION();
+            var cmdLine = $"\"{updaterPath}\" {arguments}";
+
+            logger.LogInformation($"Updater command: {cmdLine}");
+
+            // The executable comes from the quoted first token of the command line; the
+            // working directory is the updater's folder and no handles are inherited.
+            bool result = CreateProcessAsUser(
+                token,
+                null,
+                cmdLine,
+                IntPtr.Zero,
+                IntPtr.Zero,
+                false,
+                CREATE_NO_WINDOW,
+                IntPtr.Zero,
+                appPath,
+                ref si,
+                out pi);
+
+            if (result)
+            {
+                // Blocks without timeout until the updater ends; a hung updater stalls this
+                // call.
+                WaitForSingleObject(pi.hProcess, INFINITE);
+                GetExitCodeProcess(pi.hProcess, out uint exitCode);
+                CloseHandle(pi.hProcess);
+                CloseHandle(pi.hThread);
+
+                if (exitCode != 0)
+                    logger.LogError($"Updater exited with code: {exitCode}");
+                return exitCode;
+            }
+
+            var win32Error = Marshal.GetLastWin32Error();
+            logger.LogError($"CreateProcessAsUser error. Win32: {win32Error}");
+            return null;
         }
     }
 }

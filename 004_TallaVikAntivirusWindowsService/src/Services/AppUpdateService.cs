@@ -405,7 +405,7 @@ namespace TallaVik.Antivirus.WindowsService.Services
             try
             {
                 // package is not null here, because keptPackage is only found from its version.
-                var registration = await Task.Run(() => PackageInstaller.CheckRegistration(package!.Value.FamilyName, package.Value.Version, userToken, _logger));
+                var registration = await Task.Run(() => PackageInstaller.CheckRegistration(package!.Value.Name, package.Value.Version, userToken, _logger));
                 // An unreadable state is retried, not repaired.
                 if (registration is null)
                 {

@@ -28,7 +28,7 @@ public interface IUpdateProgressUiService
     void Close();
 
     /// <summary>
-    /// Progress windows currently open, with their owning pids.
+    /// Progress windows currently open: one viewer pid per session, with that session's id.
     /// </summary>
-    System.Collections.Generic.IReadOnlyList<(int pid, int ownerPid)> FindOpenWindows();
+    System.Collections.Generic.IReadOnlyList<(int ProcessId, int SessionId)> FindOpenWindows();
 }

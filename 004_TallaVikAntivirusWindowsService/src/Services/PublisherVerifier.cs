@@ -142,7 +142,12 @@ public class PublisherVerifier : IPublisherVerifier
             return null;
         }
 
-        return signedCms.SignerInfos[0].Certificate?.Subject;
+        // The subject is only taken from a signer whose signature over the blob checks out with its
+        // own certificate; a mismatch throws and yields null. Passing true checks only the
+        // signature value, not the certificate chain, which the Authenticode check in Verify covers.
+        var signer = signedCms.SignerInfos[0];
+        signer.CheckSignature(true);
+        return signer.Certificate?.Subject;
     }
 
     private byte[] StripAppxMagic(byte[] data)

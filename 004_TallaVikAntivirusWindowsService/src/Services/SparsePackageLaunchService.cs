@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Threading.Tasks;
 using TallaVik.Antivirus.WindowsService.Helpers;
 using Microsoft.Extensions.Logging;
-using static TallaVik.Antivirus.WindowsService.Methods.Win32Methods;
 
 namespace TallaVik.Antivirus.WindowsService.Services;
 

@@ -14,7 +14,7 @@ public class UpdateArtifactPolicy : IUpdateArtifactPolicy
     /// only root that install folders and product files may lie in.
     /// </summary>
     private const string ProtectedAppFolder =
-        "QuadaNia SL\\TallaVik Components\\TallaVik Security Center";
+        "Northwind Labs\\TallaVik Components\\TallaVik Security Center";
 
     private readonly string _protectedAppRoot;
 
