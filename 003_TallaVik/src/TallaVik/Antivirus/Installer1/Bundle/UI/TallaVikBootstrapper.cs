@@ -149,7 +149,7 @@ namespace TallaVik.Antivirus.Installer1.Bundle.UI
          long? wixBundleInstalled = GetEngineVariableNumeric("WixBundleInstalled");
          // An unreadable WixBundleAction falls back to Uninstall, and any installed bundle also
          // leads to Uninstall, so a second run of an installed bundle always offers removal.
-         if ((GetEngineVariableNumeric("WixBundleAction") ?? (long)LaunchAction.Uninstall) == 3 ||
+         if ((GetEngineVariableNumeric("WixBundleAction") ?? (long)LaunchAction.Uninstall) == (long)LaunchAction.Uninstall ||
              wixBundleInstalled > 0)
          {
             CurrentAction = LaunchAction.Uninstall;
