@@ -33,7 +33,12 @@ if (WindowsServiceHelpers.IsWindowsService())
 
 // The API listens on one named pipe only. The pipe's access list lets signed-in users connect;
 // the interceptor then checks each caller's signature by the pid taken off the pipe.
-builder.WebHost.UseNamedPipes(options => options.PipeSecurity = NamedPipeAccessStrategy.GetPublicPipeSecurity());
+builder.WebHost.UseNamedPipes(options =>
+{
+    options.PipeSecurity = NamedPipeAccessStrategy.GetPublicPipeSecurity();
+    // The access list decides who connects; the runtime refuses it beside CurrentUserOnly (default true).
+    options.CurrentUserOnly = false;
+});
 builder.WebHost.ConfigureKestrel(kestrel => kestrel.ListenNamedPipe(PipeName, listen =>
 {
     listen.Protocols = HttpProtocols.Http2;
