@@ -1,6 +1,7 @@
 // Stands in for the Burn engine itself. Its chain is empty (it installs no packages): it keeps the
 // bundle variables, keeps the bundle's registration as a file in the user's local app data, and
-// answers Detect, Plan and Apply from its own thread by raising their events in order, until Quit.
+// answers Detect, Plan and Apply from its own thread by raising their events in order, until Quit;
+// then, as Burn does, it ends the bundle's process with the exit code given to Quit.
 using System;
 using System.Collections.Concurrent;
 using System.IO;
@@ -19,6 +20,7 @@ namespace WixToolset.BootstrapperApplicationApi
         private readonly ConcurrentDictionary<string, string> _variables = new ConcurrentDictionary<string, string>();
         private readonly string _registrationFile;
         private LaunchAction _plannedAction;
+        private int _exitCode;
 
         /// <summary>
         /// Reads Burn's switches: /quiet (UI level 2), /passive (UI level 3; 5 without either) and
@@ -46,8 +48,11 @@ namespace WixToolset.BootstrapperApplicationApi
                 Path.GetFileNameWithoutExtension(commandLine[0]) + ".registration");
         }
 
+        public bool HasQuit => _requests.IsAddingCompleted;
+
         /// <summary>
-        /// Runs the requests one at a time; ends once Quit has been called and the queue is empty.
+        /// Runs the requests one at a time; once Quit has been called and the queue is empty, ends
+        /// the process with Quit's exit code.
         /// </summary>
         public void Serve()
         {
@@ -55,6 +60,8 @@ namespace WixToolset.BootstrapperApplicationApi
             {
                 request();
             }
+
+            Environment.Exit(_exitCode);
         }
 
         public void Log(LogLevel level, string message) => Console.Error.WriteLine($"[{level}] {message}");
@@ -104,6 +111,7 @@ namespace WixToolset.BootstrapperApplicationApi
         public void Quit(int exitCode)
         {
             Log(LogLevel.Standard, $"Engine quit with exit code {exitCode}");
+            _exitCode = exitCode;
             _requests.CompleteAdding();
         }
 

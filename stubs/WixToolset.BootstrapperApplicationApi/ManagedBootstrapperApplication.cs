@@ -8,14 +8,20 @@ namespace WixToolset.BootstrapperApplicationApi
     public static class ManagedBootstrapperApplication
     {
         /// <summary>
-        /// Starts the engine on its own thread, then runs the application on this thread; returns
-        /// when the application's Run returns.
+        /// Starts the engine on its own thread, then runs the application on this thread. Once Quit
+        /// has been called the engine ends the process with its exit code, whether or not Run has
+        /// returned; a Run that returns without Quit returns here.
         /// </summary>
         public static void Run(BootstrapperApplication application)
         {
             var engine = new Engine(application, Environment.GetCommandLineArgs());
-            new Thread(engine.Serve) { IsBackground = true }.Start();
+            var serving = new Thread(engine.Serve) { IsBackground = true };
+            serving.Start();
             application.Start(engine);
+            if (engine.HasQuit)
+            {
+                serving.Join();
+            }
         }
     }
 }
