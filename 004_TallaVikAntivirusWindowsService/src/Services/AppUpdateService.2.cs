@@ -72,6 +72,7 @@ namespace TallaVik.Antivirus.WindowsService.Services
 
             var userToken = IntPtr.Zero;
             var mainAppLaunched = false;
+            var packageAccepted = false;
             // A fresh GUID-named folder per run, so leftovers from an earlier run never mix with
             // this extraction.
             var tempDir = Path.Combine(Path.GetTempPath(), $"{UpdateTempFolderPrefix}{Guid.NewGuid():N}");
@@ -83,14 +84,14 @@ namespace TallaVik.Antivirus.WindowsService.Services
                     return false;
                 }
 
-                // The rename must come before validation, because the policy and signature checks
-                // run on the renamed path.
-                packagePath = EnsureMsixExtension(packagePath);
-
-                if (!ValidateArgs(packagePath, installDir))
+                // ValidateArgs renames the package once the path rules passed, because the
+                // signature check runs on the renamed path.
+                if (!ValidateArgs(packagePath, installDir, out packagePath))
                 {
                     return false;
                 }
+
+                packageAccepted = true;
 
                 if (!TryGetActiveUserToken(out userToken))
                 {
@@ -176,9 +177,12 @@ namespace TallaVik.Antivirus.WindowsService.Services
             {
                 progressWindowStarted.TrySetResult();
                 _updateProgressUi.ScheduleCleanup();
-                // The package is deleted even on failure, so a rejected package is never kept for
-                // a later attempt.
-                DeleteTemporaryFile(packagePath);
+                // A package that passed the checks is deleted even on a later failure; a path that
+                // was not accepted is never touched.
+                if (packageAccepted)
+                {
+                    DeleteTemporaryFile(packagePath);
+                }
                 DeleteDirectory(tempDir);
                 // The gate is released before the relaunch in this finally block, so a new request
                 // can start while the app is still launching.
@@ -254,10 +258,12 @@ namespace TallaVik.Antivirus.WindowsService.Services
             var dirWasUnprotected = await UnprotectPath(installDir);
             var backupDir = GetBackupDir(installDir);
             var packageRegistered = false;
+            var backupMade = false;
 
             try
             {
                 BackupCurrentInstall(installDir, backupDir);
+                backupMade = true;
 
                 _logger.LogInformation("Copying update files from " + tempDir + " to " + installDir);
 
@@ -275,13 +281,20 @@ namespace TallaVik.Antivirus.WindowsService.Services
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Update failed while replacing files — restoring previous version");
-                RestoreInstall(backupDir, installDir);
+                // A backup that was not made by this run (the move failed) is not this install's.
+                if (backupMade)
+                {
+                    RestoreInstall(backupDir, installDir);
+                }
             }
             finally
             {
-                // The backup is removed on success and after a restore alike; once restored, it
-                // has already been moved back into place.
-                DeleteDirectory(backupDir);
+                // The backup is removed only on success. A restore has moved it back into place,
+                // and a failed restore keeps it as the only copy of the previous version.
+                if (packageRegistered)
+                {
+                    DeleteDirectory(backupDir);
+                }
 
                 // Protection is put back only when this call removed it. If unprotection failed,
                 // the folder is left as it was found.
@@ -394,11 +407,12 @@ namespace TallaVik.Antivirus.WindowsService.Services
         }
 
         /// <summary>
-        /// The checks run in this order: install folder, then artifact policy, then publisher
-        /// signature. The first failure stops the rest.
+        /// The checks run in this order: install folder, then artifact policy, then the rename to
+        /// .msix, then publisher signature. The first failure stops the rest.
         /// </summary>
-        private bool ValidateArgs(string packagePath, string installDir)
+        private bool ValidateArgs(string packagePath, string installDir, out string msixPath)
         {
+            msixPath = packagePath;
             var dirCheck = _artifactPolicy.ValidateInstallDir(installDir);
             if (!dirCheck.IsValid)
             {
@@ -413,7 +427,8 @@ namespace TallaVik.Antivirus.WindowsService.Services
                 return false;
             }
 
-            var sigCheck = _publisherVerifier.Verify(packagePath);
+            msixPath = EnsureMsixExtension(packagePath);
+            var sigCheck = _publisherVerifier.Verify(msixPath);
             if (!sigCheck.IsValid)
             {
                 _logger.LogError("Rejected sparse package update: package publisher check failed - {Reason}", sigCheck.Reason);
@@ -448,7 +463,7 @@ namespace TallaVik.Antivirus.WindowsService.Services
             {
                 try
                 {
-                    var clientProcess = Process.GetProcessById(clientPid);
+                    using var clientProcess = Process.GetProcessById(clientPid);
                     _logger.LogInformation($"Waiting for client process {clientPid} to exit");
                     // A timeout here is not an error; EnsureAppProcessesExited force-kills
                     // whatever is still running.

@@ -537,10 +537,9 @@ namespace TallaVik.Antivirus.WindowsService.Services
             if (IsStoppedForUninstall("begin"))
                 return TallaVik.WindowsServiceApi.UpdateRejectReason.Uninstalling;
 
-            // May rename the file on disk. msixPath carries the new name so cleanup deletes the
-            // renamed file.
-            msixPath = EnsureExtension(packagePath, ".msix");
-            if (!ValidateArgs(msixPath, installDir))
+            // May rename the file on disk, once the path rules passed. msixPath carries the new
+            // name so cleanup deletes the renamed file.
+            if (!ValidateArgs(packagePath, installDir, out msixPath))
                 return TallaVik.WindowsServiceApi.UpdateRejectReason.InvalidPackage;
             if (!TryGetUserToken(clientPid, out userToken))
                 return TallaVik.WindowsServiceApi.UpdateRejectReason.NoUserSession;
@@ -903,8 +902,9 @@ namespace TallaVik.Antivirus.WindowsService.Services
             }
         }
 
-        private bool ValidateArgs(string packagePath, string installDir)
+        private bool ValidateArgs(string packagePath, string installDir, out string msixPath)
         {
+            msixPath = packagePath;
             var installDirResult = _artifactPolicy.ValidateInstallDir(installDir);
             if (!installDirResult.IsValid)
             {
@@ -919,7 +919,9 @@ namespace TallaVik.Antivirus.WindowsService.Services
                 return false;
             }
 
-            var verifyResult = _publisherVerifier.Verify(packagePath);
+            // Renamed to .msix after the path checks and before the publisher check.
+            msixPath = EnsureExtension(packagePath, ".msix");
+            var verifyResult = _publisherVerifier.Verify(msixPath);
             if (!verifyResult.IsValid)
             {
                 _logger.LogError("Rejected sparse package update: package publisher check failed - {Reason}", verifyResult.Reason);
@@ -953,7 +955,7 @@ namespace TallaVik.Antivirus.WindowsService.Services
             {
                 try
                 {
-                    var clientProcess = Process.GetProcessById(clientPid);
+                    using var clientProcess = Process.GetProcessById(clientPid);
                     _logger.LogInformation($"Waiting for client process {clientPid} to exit");
                     // Waits at most 10 s. Killing is left to EnsureAppProcessesExited.
                     await Task.Run(() => clientProcess.WaitForExit(ProcessExitTimeoutMs));

@@ -449,8 +449,8 @@ namespace TallaVik.Antivirus.WindowsService.Services
                     var recordingRealTimeProtectionConfigurator = _client.CreateRealTimeProtectionConfigurator(_messageRecorder);
                     if (recordingRealTimeProtectionConfigurator == null) return false;
 
-                    // The argument passed on is the given path, not the matched entry.
-                    recordingRealTimeProtectionConfigurator.UnprotectPathFromModification(path);
+                    // The matched entry is passed on, as the SDK holds it.
+                    recordingRealTimeProtectionConfigurator.UnprotectPathFromModification(protectedPath);
                     _messageRecorder.SendCallsWithoutUacForTrustedClients();
                 }
                 
@@ -519,10 +519,15 @@ namespace TallaVik.Antivirus.WindowsService.Services
 
                 _logger.LogInformation("SDK update in progress — waiting before app update step");
                 // Waits at most 5 minutes. A timeout is logged and the update step continues.
-                await tcs.Task.WaitAsync(TimeSpan.FromMinutes(SdkResponseWaitTimeMin));
-
-                _updater.UpdateFinished -= OnFinished;
-                _updater.StatusChanged -= OnStatusChanged;
+                try
+                {
+                    await tcs.Task.WaitAsync(TimeSpan.FromMinutes(SdkResponseWaitTimeMin));
+                }
+                finally
+                {
+                    _updater.UpdateFinished -= OnFinished;
+                    _updater.StatusChanged -= OnStatusChanged;
+                }
             }
             catch (TimeoutException)
             {

@@ -469,7 +469,11 @@ public sealed class UpdateProgressUiService : IUpdateProgressUiService
 			using var viewer = Process.GetProcessById(viewerProcessId);
 			// The viewer may exit between the timeout and this lookup.
 			if (!viewer.HasExited)
+			{
 				viewer.Kill();
+				// Kill only starts the termination; the folder is free once the process has ended.
+				viewer.WaitForExit();
+			}
 		}
 		catch (Exception ex)
 		{

@@ -474,7 +474,11 @@ public sealed class UpdateProgressUiService : IUpdateProgressUiService
             using var viewer = Process.GetProcessById(viewerProcessId);
             // The viewer may have exited between the timeout and this check.
             if (!viewer.HasExited)
+            {
                 viewer.Kill();
+                // Kill only starts the termination; the folder is free once the process has ended.
+                viewer.WaitForExit();
+            }
         }
         catch (Exception ex)
         {

@@ -6,14 +6,15 @@ using TallaVik.Antivirus.WindowsService.Services;
 namespace TallaVik.Tests.Service;
 
 /// <summary>
-/// Test double of the endpoint-protection client: hands out the configuration and firewall
-/// configurator below and counts every component asked for.
+/// Test double of the endpoint-protection client: hands out the configuration, firewall and
+/// real-time protection configurators below and counts every component asked for.
 /// </summary>
 internal sealed class FakeEndpointProtectionClient : IEndpointProtectionClient
 {
     public bool IsConnected { get; init; } = true;
     public FakeConfiguration Configuration { get; } = new();
     public FakeFirewallConfigurator Firewall { get; } = new();
+    public FakeRealTimeProtectionConfigurator RealTime { get; } = new();
     public int ComponentsCreated { get; private set; }
 
     public bool Connected => IsConnected;
@@ -44,8 +45,8 @@ internal sealed class FakeEndpointProtectionClient : IEndpointProtectionClient
     public IQuarantine CreateQuarantine(MessageRecorder recorder) => throw new NotSupportedException();
     public IRealTimeProtection CreateRealtimeProtection() => throw new NotSupportedException();
     public IRealTimeProtection CreateRealtimeProtection(MessageRecorder recorder) => throw new NotSupportedException();
-    public IRealTimeProtectionConfigurator CreateRealTimeProtectionConfigurator() => throw new NotSupportedException();
-    public IRealTimeProtectionConfigurator CreateRealTimeProtectionConfigurator(MessageRecorder recorder) => throw new NotSupportedException();
+    public IRealTimeProtectionConfigurator CreateRealTimeProtectionConfigurator() => Created(RealTime);
+    public IRealTimeProtectionConfigurator CreateRealTimeProtectionConfigurator(MessageRecorder recorder) => Created(RealTime);
     public INetProtection CreateNetProtection() => throw new NotSupportedException();
     public INetProtection CreateNetProtection(MessageRecorder recorder) => throw new NotSupportedException();
     public INetProtectionConfigurator CreateNetProtectionConfigurator() => throw new NotSupportedException();
@@ -75,6 +76,18 @@ internal sealed class FakeFirewallConfigurator : IFirewallConfigurator
     public List<InspectAnswer> Answers { get; } = new();
     public bool Enabled { get; set; }
     public void ApplyInspectAnswer(InspectAnswer answer) => Answers.Add(answer);
+}
+
+internal sealed class FakeRealTimeProtectionConfigurator : IRealTimeProtectionConfigurator
+{
+    public List<string> Protected { get; } = new();
+    public List<string> Unprotected { get; } = new();
+    public void ProtectPathFromModification(string path) => Protected.Add(path);
+    public void UnprotectPathFromModification(string path) => Unprotected.Add(path);
+    public IEnumerable<string> GetPathsProtectedFromModification() => Protected;
+    public IEnumerable<string> GetTrustedProcesses() => [];
+    public void AddTrustedProcess(string exePath) { }
+    public void RemoveTrustedProcess(string exePath) { }
 }
 
 /// <summary>

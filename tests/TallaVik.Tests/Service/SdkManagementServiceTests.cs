@@ -82,6 +82,18 @@ public class SdkManagementServiceTests
     }
 
     [Fact]
+    public void UnprotectLiftsTheProtectedEntryThePathEndsIn()
+    {
+        var client = new FakeEndpointProtectionClient();
+        client.RealTime.Protected.Add(@"\\?\C:\Program Files\TallaVik");
+
+        Assert.True(Create(client).UnprotectPathFromModification(@"C:\Program Files\TallaVik"));
+        Assert.True(Create(client).UnprotectPathFromModification(@"C:\Other"));
+
+        Assert.Equal([@"\\?\C:\Program Files\TallaVik"], client.RealTime.Unprotected);
+    }
+
+    [Fact]
     public async Task GrpcApiPassesTheOutcomesOn()
     {
         var client = new FakeEndpointProtectionClient();
