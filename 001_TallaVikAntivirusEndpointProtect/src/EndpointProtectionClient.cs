@@ -59,7 +59,7 @@ namespace TallaVik.Antivirus.EndpointProtectionClient
 
         /// <summary>
         /// Each call reads the registry again and builds a new client. Callers other than the
-        /// constructor hold _connectionLockObj or run from CheckConnection.
+        /// constructor hold _connectionLockObj.
         /// </summary>
         private void InitializeClient()
         {
@@ -215,10 +215,15 @@ namespace TallaVik.Antivirus.EndpointProtectionClient
         public bool CheckConnection()
         {
             // If the client was not successfully initialized, the SDK path is not loaded,
-            // so initialize it again before connecting.
-            if (string.IsNullOrWhiteSpace(_sdkDirectory) || !Directory.Exists(_sdkDirectory))
+            // so initialize it again before connecting. The cached state belongs to the old client,
+            // so it is cleared, as in ReinitializeAndConnect.
+            lock (_connectionLockObj)
             {
-                InitializeClient();
+                if (string.IsNullOrWhiteSpace(_sdkDirectory) || !Directory.Exists(_sdkDirectory))
+                {
+                    _connectedInternal = null;
+                    InitializeClient();
+                }
             }
             // This check runs again because InitializeClient may still have found no install
             // location.
