@@ -138,8 +138,13 @@ namespace TallaVik.Antivirus.Installer1.CustomActions
                     .MatchAsync(
                         async successCode =>
                         {
-                            // The launch result is ignored here; success depends only on which
-                            // event the app signals.
+                            // A launch the user cancelled ends the install with its result;
+                            // otherwise success depends only on which event the app signals.
+                            if (successCode != ActionResult.Success)
+                            {
+                                return successCode;
+                            }
+
                             return await WaitForSdkInstalled().ConfigureAwait(false);
                         },
                         errorActionResult => Task.FromResult(errorActionResult)
@@ -150,8 +155,8 @@ namespace TallaVik.Antivirus.Installer1.CustomActions
         {
             logger.LogInformation("Wait for Installer2 response");
 
-            var successEvent = ProtectedEventHelper.Create(InstallSuccessEventName, logger);
-            var errorEvent = ProtectedEventHelper.Create(InstallErrorEventName, logger);
+            using var successEvent = ProtectedEventHelper.Create(InstallSuccessEventName, logger);
+            using var errorEvent = ProtectedEventHelper.Create(InstallErrorEventName, logger);
 
             // Reset so a signal left from an earlier run is not taken as this run's outcome.
             successEvent.Reset();
@@ -242,7 +247,7 @@ namespace TallaVik.Antivirus.Installer1.CustomActions
             // explorer argument string.
             var shellParameters = _isSilent ? " --silent" : string.Empty;
             var appUserModelId = $"shell:AppsFolder\\{info.Id.FamilyName}!App{shellParameters}";
-            var process = Process.Start("explorer.exe", appUserModelId);
+            using var process = Process.Start("explorer.exe", appUserModelId);
             // Blocks until explorer exits, which can return before the app itself has started.
             process?.WaitForExit();
         }

@@ -301,7 +301,7 @@ namespace TallaVik.Antivirus.Installer1.CustomActions
 
             try
             {
-                var process = Process.Start(processStartInfo);
+                using var process = Process.Start(processStartInfo);
 
                 // Reads all of stdout before waiting, so the child cannot block on a full pipe
                 // while this process waits for it to exit.

@@ -9,9 +9,9 @@ namespace TallaVik.Antivirus.Installer1.CustomActions.Helpers
         /// Flags that can be combined; None asks for the default activation behavior.
         /// </summary>
         None = 0x00000000,
-        DesignMode = 0x00000002,
-        NoErrorUI = 0x00000004,
-        NoSplashScreen = 0x00000008
+        DesignMode = 0x00000001,
+        NoErrorUI = 0x00000002,
+        NoSplashScreen = 0x00000004
     }
 
     /// <summary>
