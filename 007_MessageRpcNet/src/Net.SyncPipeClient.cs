@@ -25,6 +25,8 @@ namespace MessageRpc.Net
         private readonly EventHandler onUnexpectedDisconnectHandler;
         private CancellationTokenSource interruptTokenSource;
         private CancellationToken interruptToken;
+        //Set by Dispose before it waits for the lock, so a Connect retrying under the lock stops.
+        private volatile bool disposeRequested;
         public IMessenger Messenger { get; }
         private IMessengerConnection MessengerConnection { get; }
 
@@ -81,8 +83,16 @@ namespace MessageRpc.Net
         {
             // Cancels before taking the lock so a handshake in progress can abort. Connect holds
             // the lock for the whole retry loop, so without this Dispose could wait up to the full
-            // connect timeout.
-            interruptTokenSource?.Cancel();
+            // connect timeout. The flag stops further retries, since each one takes a new token.
+            disposeRequested = true;
+            try
+            {
+                interruptTokenSource?.Cancel();
+            }
+            catch (ObjectDisposedException)
+            {
+                // A retry replaced the token source meanwhile; the flag still stops it.
+            }
             lock (connectDisposeLock)
             {
                 if (state.Value == States.Disposed)
@@ -136,6 +146,9 @@ namespace MessageRpc.Net
                     case States.Connected:
                     case States.Disconnected:
                         DbgLog("Connecting ...");
+                        // A Connected state with a lost link counts as connected only once an
+                        // attempt succeeds again.
+                        state.Value = States.Disconnected;
                         ConnectionAttemptCount = 0;
                         Exception connectionProblem = null;
                         var stopWatch = new Stopwatch();
@@ -145,7 +158,7 @@ namespace MessageRpc.Net
                             // Also stops retrying once Dispose has started. A timeout under
                             // ConnectTimeoutPerTry still gets at least one attempt, because
                             // elapsed time is only checked before each attempt.
-                            while (stopWatch.ElapsedMilliseconds < timeoutMs && state.Value != States.Disposing && state.Value != States.Disposed)
+                            while (stopWatch.ElapsedMilliseconds < timeoutMs && !disposeRequested && state.Value != States.Disposing && state.Value != States.Disposed)
                             {
                                 ConnectionAttemptCount++;
                                 try

@@ -60,6 +60,34 @@ public class SyncPipeClientTests : IDisposable
     }
 
     [Fact]
+    public void ConnectOverALostLinkThatCannotBeRestoredThrows()
+    {
+        client.Connect(5000);
+        var connectedAgain = false;
+        client.OnConnected += (s, e) => connectedAgain = true;
+        // The link goes down without an unexpected-disconnect, so the state still says Connected.
+        ((SyncPipeMessenger)client.Messenger).Interrupt(forShutdown: true);
+        server.Dispose();
+
+        Assert.ThrowsAny<Exception>(() => client.Connect(100));
+        Assert.False(connectedAgain);
+        Assert.False(client.IsConnected());
+    }
+
+    [Fact]
+    public async Task DisposeStopsTheConnectRetries()
+    {
+        server.Dispose();
+        var connecting = Task.Run(() => client.Connect(30_000));
+        await Task.Delay(500);
+
+        var disposing = Task.Run(client.Dispose);
+
+        Assert.Same(disposing, await Task.WhenAny(disposing, Task.Delay(TimeSpan.FromSeconds(10))));
+        await Assert.ThrowsAnyAsync<Exception>(() => connecting);
+    }
+
+    [Fact]
     public void ServerThatNeverSaysHelloTimesOut()
     {
         server.Dispose();
