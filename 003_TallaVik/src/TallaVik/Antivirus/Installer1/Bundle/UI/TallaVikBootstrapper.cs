@@ -232,9 +232,8 @@ namespace TallaVik.Antivirus.Installer1.Bundle.UI
          
          View?.Dispatcher.Invoke(() =>
          {
-            // The cast binds before the multiply, so this yields only 0 or 10: e.g. 57 gives
-            // (int)0.57 = 0, and only 100 gives 10.
-            int overallProgressPercentage = (int)(e.OverallPercentage / 100.0) * 10;
+            // Engine progress fills the first tenth of the bar: e.g. 57 gives 5, and 100 gives 10.
+            int overallProgressPercentage = (int)(e.OverallPercentage / 100.0 * 10);
 
             // Progress only moves forward here, so engine progress never pulls back a value set by
             // a custom-action message.
