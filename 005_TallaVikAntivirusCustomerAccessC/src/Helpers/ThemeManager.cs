@@ -11,7 +11,7 @@ namespace TallaVik.Antivirus.CustomerAccessControlApp.Helpers
         /// <summary>
         /// Any merged dictionary whose source contains this path is treated as the current theme.
         /// </summary>
-        private const string ThemeRootPath = $"/Themes/";
+        private const string ThemeRootPath = "/Themes/";
 
         public static void SetTheme(ThemeName themeName)
         {
