@@ -19,16 +19,14 @@ internal class Program
 
             if (command == "add" && args.Length >= 3)
             {
-                var fileUri = args[1];
-                var depsUri = args[2];
-                var depsUriObj = new Uri(depsUri);
-                var fileUriObj = new Uri(fileUri);
-                var depsOptions = new AddPackageOptions
+                var externalLocationUri = new Uri(args[2]);
+                var packageUri = new Uri(args[1]);
+                var options = new AddPackageOptions
                 {
-                    ExternalLocationUri = depsUriObj
+                    ExternalLocationUri = externalLocationUri
                 };
 
-                await manager.AddPackageByUriAsync(fileUriObj, depsOptions);
+                await manager.AddPackageByUriAsync(packageUri, options);
                 return 0;
             }
 
