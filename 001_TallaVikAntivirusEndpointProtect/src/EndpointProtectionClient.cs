@@ -31,7 +31,7 @@ namespace TallaVik.Antivirus.EndpointProtectionClient
         private static bool? _connectedInternal = null;
         private readonly ILogger<EndpointProtectionClient> _logger;
         private readonly object _connectionLockObj = new object();
-        private Avira.EndpointProtection.EppClient _client;
+        private EppClient _client;
         private string _sdkDirectory;
         private bool _clientInitialized;
         private volatile bool _isReconnecting;
