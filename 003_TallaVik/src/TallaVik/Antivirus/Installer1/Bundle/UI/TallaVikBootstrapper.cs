@@ -68,9 +68,9 @@ namespace TallaVik.Antivirus.Installer1.Bundle.UI
 
          // The switches are read from the parent process's command line through WMI; when that
          // fails the result is null and no switch is set.
-         string wixcommandLineVariable = GetBundleCommandLine();
+         string rawCmdLine = GetBundleCommandLine();
 
-         ParseCommandLine(wixcommandLineVariable);
+         ParseCommandLine(rawCmdLine);
 
          // Hook Wix events
          DetectComplete += OnDetectComplete;
