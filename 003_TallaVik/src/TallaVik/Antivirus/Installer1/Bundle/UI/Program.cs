@@ -60,7 +60,7 @@ namespace TallaVik.Antivirus.Installer1.Bundle.UI
       /// </summary>
       private static IDisposable InitializeSentry()
       {
-         string dsn = System.Configuration.ConfigurationManager.AppSettings["Sentry:Dsn"];
+         string dsn = ConfigurationManager.AppSettings["Sentry:Dsn"];
          if (string.IsNullOrWhiteSpace(dsn)) return new NoOpDisposable();
 
          return SentrySdk.Init(o =>

@@ -173,17 +173,17 @@ namespace TallaVik.Antivirus.Installer1.Bundle.UI
             // ** so that WPF is not the same thread as this Bootstrapper (important to avoid conflicts).
             bool autoInstall = _skipAgreement && CurrentAction == LaunchAction.Install;
             Engine.Log(LogLevel.Standard, $"{LogPrefix} UI mode -> Starting WPF thread (autoInstall={autoInstall})");
-            var thread = new System.Threading.Thread(() =>
+            var thread = new Thread(() =>
             {
-               var app = new System.Windows.Application();
+               var app = new Application();
                View = new MainWindow(autoInstall);   // Pass the flag into the window.
 
                // When WPF exits, shut down the main dispatcher
-               app.Exit += (s, ev) => { this._mainDispatcher.InvokeAsync(() => this._mainDispatcher.InvokeShutdown()); };
+               app.Exit += (s, ev) => { _mainDispatcher.InvokeAsync(() => _mainDispatcher.InvokeShutdown()); };
                app.Run(View);
             });
             // WPF needs an STA thread.
-            thread.SetApartmentState(System.Threading.ApartmentState.STA);
+            thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
          }
       }
