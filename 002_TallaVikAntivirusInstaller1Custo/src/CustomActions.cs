@@ -166,7 +166,7 @@ namespace TallaVik.Antivirus.Installer1.CustomActions
             return ActionResult.Success;
         }
 
-        private static ActionResult Install(CustomerIdGenerator idGenerator, ILogger<CustomActions> logger, IAntivirusApiClient apiClient, bool silentMode, bool skipAgreement, Uninstaller unInstaller, Installer installer)
+        private static ActionResult Install(CustomerIdGenerator idGenerator, ILogger<CustomActions> logger, IAntivirusApiClient apiClient, bool silentMode, bool skipAgreement, Uninstaller uninstaller, Installer installer)
         {
             // Checked before the id is fetched, since fetching creates one when it is missing;
             // only a newly created id is registered.
@@ -195,7 +195,7 @@ namespace TallaVik.Antivirus.Installer1.CustomActions
 
             // The main app is installed only after the older SDK is removed; an SDK removal error
             // fails the install without trying it.
-            return unInstaller
+            return uninstaller
                 .UninstallEppSdk()
                 .MatchAsync(
                     async (_) =>
