@@ -205,7 +205,7 @@ namespace TallaVik.Antivirus.Installer1.CustomActions
                             logger.LogInformation($"Start Installer2 installation");
                             // Exceptions here become a failure result, so the caller runs the
                             // cleanup instead of reaching the fatal handler.
-                            return await installer.InstallAsync(PartnerId, silentMode, true);
+                            return await installer.InstallAsync(PartnerId, silentMode, IsStableChannel);
                         }
                         catch (Exception ex)
                         {
