@@ -79,8 +79,7 @@ namespace TallaVik.Antivirus.Installer1.CustomActions
             downloadCancellationTokenSource = new CancellationTokenSource();
             // Subscribed for the lifetime of the client; progress reports also serve as the points
             // where cancellation is checked.
-            client.InstallerDownloadProgress +=
-                new EventHandler<DownloadProgressEventArgs>(OnInstallerDownloadProgress);
+            client.InstallerDownloadProgress += OnInstallerDownloadProgress;
         }
 
         private void OnInstallerDownloadProgress(object? sender, DownloadProgressEventArgs e)
