@@ -125,8 +125,8 @@ namespace TallaVik.Antivirus.Installer1.CustomActions
                 return ActionResult.UserExit;
             }
 
-            var packageExists = localAppLocation.HasValue ? "Package is loaded" : "Failed to load Package";
-            logger.LogInformation(packageExists);
+            var loadMessage = localAppLocation.HasValue ? "Package is loaded" : "Failed to load Package";
+            logger.LogInformation(loadMessage);
 
             // Chain order matters: install, then launch, then wait; a None at any stage skips the
             // rest and its ActionResult becomes the result.
