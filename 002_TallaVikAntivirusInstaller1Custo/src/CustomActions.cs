@@ -242,7 +242,7 @@ namespace TallaVik.Antivirus.Installer1.CustomActions
                         logPath,
                         LogEventLevel.Verbose,
                         "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}",
-                        fileSizeLimitBytes: 10485760L,
+                        fileSizeLimitBytes: 10485760,
                         rollingInterval: RollingInterval.Month,
                         rollOnFileSizeLimit: true,
                         retainedFileCountLimit: 5)
