@@ -257,13 +257,13 @@ namespace TallaVik.Antivirus.WindowsService.Services
             return await IsRegisteredForUpdatingUserAsync(package.Value);
         }
 
-        private async Task<bool> IsRegisteredForUpdatingUserAsync((string FamilyName, string Version) package)
+        private async Task<bool> IsRegisteredForUpdatingUserAsync((string Name, string Version) package)
         {
             var userToken = nint.Zero;
             try
             {
                 // With no open progress window, FirstOrDefault yields the default pid.
-                var clientPid = _updateProgressUi.FindOpenWindows().Select(window => window.Item1).FirstOrDefault();
+                var clientPid = _updateProgressUi.FindOpenWindows().Select(window => window.ProcessId).FirstOrDefault();
                 if (!TryGetUserToken(clientPid, out userToken))
                 {
                     return false;
@@ -334,8 +334,8 @@ namespace TallaVik.Antivirus.WindowsService.Services
             }
         }
 
-        private Task<bool?> AskIsRegisteredAsync((string FamilyName, string Version) package, nint userToken) =>
-            Task.Run(() => PackageInstaller.IsRegistered(package.FamilyName, package.Version, userToken, _logger));
+        private Task<bool?> AskIsRegisteredAsync((string Name, string Version) package, nint userToken) =>
+            Task.Run(() => PackageInstaller.IsRegistered(package.Name, package.Version, userToken, _logger));
 
         private void KeepOnlyAppFolderPackage()
         {
