@@ -21,7 +21,7 @@ namespace TallaVik.Antivirus.WindowsService.Services
         private const int CopyFileRetryDelayMs = 2000;
 
         private readonly ISdkManagementService _sdkManagementService;
-        private readonly ISparsePackageLaunchService _sparsePackageManageService;
+        private readonly ISparsePackageLaunchService _sparsePackageLaunchService;
         private readonly IUpdateProgressUiService _updateProgressUi;
         private readonly IUpdateArtifactPolicy _artifactPolicy;
         private readonly IPublisherVerifier _publisherVerifier;
@@ -33,7 +33,7 @@ namespace TallaVik.Antivirus.WindowsService.Services
 
         public AppUpdateService(
             ISdkManagementService sdkManagementService,
-            ISparsePackageLaunchService sparsePackageManageService,
+            ISparsePackageLaunchService sparsePackageLaunchService,
             IUpdateProgressUiService updateProgressUi,
             IUpdateArtifactPolicy artifactPolicy,
             IPublisherVerifier publisherVerifier,
@@ -41,7 +41,7 @@ namespace TallaVik.Antivirus.WindowsService.Services
             ILogger<AppUpdateService> logger)
         {
             _sdkManagementService = sdkManagementService;
-            _sparsePackageManageService = sparsePackageManageService;
+            _sparsePackageLaunchService = sparsePackageLaunchService;
             _updateProgressUi = updateProgressUi;
             _artifactPolicy = artifactPolicy;
             _publisherVerifier = publisherVerifier;
@@ -237,7 +237,7 @@ namespace TallaVik.Antivirus.WindowsService.Services
             try
             {
                 _updateProgressUi.SetStage(UpdateProgressStage.Starting);
-                await _sparsePackageManageService.LaunchAppViaShellAsync(userToken);
+                await _sparsePackageLaunchService.LaunchAppViaShellAsync(userToken);
             }
             catch (Exception ex)
             {

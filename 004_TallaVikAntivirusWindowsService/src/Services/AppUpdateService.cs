@@ -31,7 +31,7 @@ namespace TallaVik.Antivirus.WindowsService.Services
 
         private readonly ISdkManagementService _sdkManagementService;
         private readonly EndpointProtectionClient.IEndpointProtectionClient _sdkClient;
-        private readonly ISparsePackageLaunchService _sparsePackageManageService;
+        private readonly ISparsePackageLaunchService _sparsePackageLaunchService;
         private readonly IUpdateProgressUiService _updateProgressUi;
         private readonly IUpdateArtifactPolicy _artifactPolicy;
         private readonly IPublisherVerifier _publisherVerifier;
@@ -51,7 +51,7 @@ namespace TallaVik.Antivirus.WindowsService.Services
         public AppUpdateService(
             ISdkManagementService sdkManagementService,
             EndpointProtectionClient.IEndpointProtectionClient sdkClient,
-            ISparsePackageLaunchService sparsePackageManageService,
+            ISparsePackageLaunchService sparsePackageLaunchService,
             IUpdateProgressUiService updateProgressUi,
             IUpdateArtifactPolicy artifactPolicy,
             IPublisherVerifier publisherVerifier,
@@ -60,7 +60,7 @@ namespace TallaVik.Antivirus.WindowsService.Services
         {
             _sdkManagementService = sdkManagementService;
             _sdkClient = sdkClient;
-            _sparsePackageManageService = sparsePackageManageService;
+            _sparsePackageLaunchService = sparsePackageLaunchService;
             _updateProgressUi = updateProgressUi;
             _artifactPolicy = artifactPolicy;
             _publisherVerifier = publisherVerifier;
@@ -670,7 +670,7 @@ namespace TallaVik.Antivirus.WindowsService.Services
             try
             {
                 _updateProgressUi.SetStage(UpdateProgressStage.Starting);
-                await _sparsePackageManageService.LaunchAppViaShellAsync(userToken);
+                await _sparsePackageLaunchService.LaunchAppViaShellAsync(userToken);
             }
             catch (Exception ex)
             {
