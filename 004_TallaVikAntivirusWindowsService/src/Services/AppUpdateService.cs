@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using TallaVik.Antivirus.WindowsService.Enums;
 using TallaVik.Antivirus.WindowsService.Helpers;
+using TallaVik.WindowsServiceApi;
 using Microsoft.Extensions.Logging;
 
 namespace TallaVik.Antivirus.WindowsService.Services
@@ -76,7 +77,7 @@ namespace TallaVik.Antivirus.WindowsService.Services
             AppPackageStore.KeepOnly(null, _logger);
         }
 
-        public async Task<TallaVik.WindowsServiceApi.UpdateRejectReason> StartSparsePackageUpdateAsync(
+        public async Task<UpdateRejectReason> StartSparsePackageUpdateAsync(
             string packagePath,
             string installDir,
             int clientPid,
@@ -88,12 +89,12 @@ namespace TallaVik.Antivirus.WindowsService.Services
             if (!await _updateGate.WaitAsync(0).ConfigureAwait(false))
             {
                 _logger.LogWarning("An app update is already in progress; ignoring the concurrent request");
-                return TallaVik.WindowsServiceApi.UpdateRejectReason.Busy;
+                return UpdateRejectReason.Busy;
             }
 
             var msixPath = packagePath;
             var userToken = nint.Zero;
-            TallaVik.WindowsServiceApi.UpdateRejectReason rejectReason;
+            UpdateRejectReason rejectReason;
             try
             {
                 rejectReason = CheckSparsePackageUpdate(packagePath, installDir, clientPid, out msixPath, out userToken);
@@ -101,10 +102,10 @@ namespace TallaVik.Antivirus.WindowsService.Services
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Failed to check the sparse package update");
-                rejectReason = TallaVik.WindowsServiceApi.UpdateRejectReason.Failed;
+                rejectReason = UpdateRejectReason.Failed;
             }
 
-            if (rejectReason != TallaVik.WindowsServiceApi.UpdateRejectReason.None)
+            if (rejectReason != UpdateRejectReason.None)
             {
                 // userToken is still zero when the check failed before a token was taken.
                 ActiveUserSession.ReleaseToken(userToken);
@@ -125,26 +126,26 @@ namespace TallaVik.Antivirus.WindowsService.Services
                 userToken,
                 progressWindowStarted));
             await progressWindowStarted.Task;
-            return TallaVik.WindowsServiceApi.UpdateRejectReason.None;
+            return UpdateRejectReason.None;
         }
 
-        public async Task<TallaVik.WindowsServiceApi.UpdateRejectReason> StartInstaller1UpdateAsync(string bundlePath)
+        public async Task<UpdateRejectReason> StartInstaller1UpdateAsync(string bundlePath)
         {
             if (!await _updateGate.WaitAsync(0).ConfigureAwait(false))
             {
                 _logger.LogWarning("An update is already in progress; ignoring the Installer1 update request");
-                return TallaVik.WindowsServiceApi.UpdateRejectReason.Busy;
+                return UpdateRejectReason.Busy;
             }
 
             try
             {
                 if (IsStoppedForUninstall("preparing the Installer1 update"))
                 {
-                    return TallaVik.WindowsServiceApi.UpdateRejectReason.Uninstalling;
+                    return UpdateRejectReason.Uninstalling;
                 }
 
                 var rejectReason = CheckInstaller1Bundle(bundlePath, out var exePath);
-                if (rejectReason != TallaVik.WindowsServiceApi.UpdateRejectReason.None)
+                if (rejectReason != UpdateRejectReason.None)
                 {
                     return rejectReason;
                 }
@@ -153,19 +154,19 @@ namespace TallaVik.Antivirus.WindowsService.Services
                 {
                     _logger.LogWarning("Trust helper is not ready — the Installer1 update is skipped");
                     _trustKeeper.CleanUpHelper();
-                    return TallaVik.WindowsServiceApi.UpdateRejectReason.Failed;
+                    return UpdateRejectReason.Failed;
                 }
 
                 // True means the bundle started, not that it finished.
                 var started = await RunInstaller1BundleAsync(exePath);
                 return started
-                    ? TallaVik.WindowsServiceApi.UpdateRejectReason.None
-                    : TallaVik.WindowsServiceApi.UpdateRejectReason.Failed;
+                    ? UpdateRejectReason.None
+                    : UpdateRejectReason.Failed;
             }
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Failed to start the Installer1 update");
-                return TallaVik.WindowsServiceApi.UpdateRejectReason.Failed;
+                return UpdateRejectReason.Failed;
             }
             finally
             {
@@ -528,22 +529,22 @@ namespace TallaVik.Antivirus.WindowsService.Services
             }
         }
 
-        private TallaVik.WindowsServiceApi.UpdateRejectReason CheckSparsePackageUpdate(string packagePath, string installDir, int clientPid, out string msixPath, out nint userToken)
+        private UpdateRejectReason CheckSparsePackageUpdate(string packagePath, string installDir, int clientPid, out string msixPath, out nint userToken)
         {
             // Defaults are set first so the caller sees defined values on every early return or
             // exception.
             msixPath = packagePath;
             userToken = nint.Zero;
             if (IsStoppedForUninstall("begin"))
-                return TallaVik.WindowsServiceApi.UpdateRejectReason.Uninstalling;
+                return UpdateRejectReason.Uninstalling;
 
             // May rename the file on disk, once the path rules passed. msixPath carries the new
             // name so cleanup deletes the renamed file.
             if (!ValidateArgs(packagePath, installDir, out msixPath))
-                return TallaVik.WindowsServiceApi.UpdateRejectReason.InvalidPackage;
+                return UpdateRejectReason.InvalidPackage;
             if (!TryGetUserToken(clientPid, out userToken))
-                return TallaVik.WindowsServiceApi.UpdateRejectReason.NoUserSession;
-            return TallaVik.WindowsServiceApi.UpdateRejectReason.None;
+                return UpdateRejectReason.NoUserSession;
+            return UpdateRejectReason.None;
         }
 
         private async Task ApplySparsePackageUpdateAsync(
@@ -587,7 +588,7 @@ namespace TallaVik.Antivirus.WindowsService.Services
                     // The Installer1 bundle is optional. A rejected bundle only skips that part,
                     // and the app update continues.
                     var updatesInstaller1 = !string.IsNullOrEmpty(installer1BundlePath) &&
-                        CheckInstaller1Bundle(installer1BundlePath, out bundleExePath) == TallaVik.WindowsServiceApi.UpdateRejectReason.None;
+                        CheckInstaller1Bundle(installer1BundlePath, out bundleExePath) == UpdateRejectReason.None;
 
                     // The helper is prepared before the swap, so a failure leaves the current
                     // version untouched.
@@ -784,7 +785,7 @@ namespace TallaVik.Antivirus.WindowsService.Services
             return registered;
         }
 
-        private TallaVik.WindowsServiceApi.UpdateRejectReason CheckInstaller1Bundle(string bundlePath, out string exePath)
+        private UpdateRejectReason CheckInstaller1Bundle(string bundlePath, out string exePath)
         {
             exePath = bundlePath;
             try
@@ -793,7 +794,7 @@ namespace TallaVik.Antivirus.WindowsService.Services
                 if (!bundleResult.IsValid)
                 {
                     _logger.LogError("Rejected Installer1 bundle: {Reason}", bundleResult.Reason);
-                    return TallaVik.WindowsServiceApi.UpdateRejectReason.InvalidPackage;
+                    return UpdateRejectReason.InvalidPackage;
                 }
 
                 // Renamed to .exe after the artifact check and before the publisher check.
@@ -802,15 +803,15 @@ namespace TallaVik.Antivirus.WindowsService.Services
                 if (!verifyResult.IsValid)
                 {
                     _logger.LogError("Rejected Installer1 bundle: publisher check failed - {Reason}", verifyResult.Reason);
-                    return TallaVik.WindowsServiceApi.UpdateRejectReason.InvalidPackage;
+                    return UpdateRejectReason.InvalidPackage;
                 }
 
-                return TallaVik.WindowsServiceApi.UpdateRejectReason.None;
+                return UpdateRejectReason.None;
             }
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Failed to check the Installer1 bundle");
-                return TallaVik.WindowsServiceApi.UpdateRejectReason.Failed;
+                return UpdateRejectReason.Failed;
             }
         }
 
