@@ -738,7 +738,7 @@ namespace TallaVik.Antivirus.WindowsService.Services
                     var outcome = registerResult switch
                     {
                         PackageRegistrationResult.Registered => true,
-                        PackageRegistrationResult.Failed => (bool?)false,
+                        PackageRegistrationResult.Failed => false,
                         _ => await WaitForRegistrationWithoutUpdaterAsync(swap, userToken),
                     };
                     if (outcome is null)
