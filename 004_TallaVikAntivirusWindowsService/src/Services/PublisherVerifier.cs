@@ -154,7 +154,6 @@ public class PublisherVerifier : IPublisherVerifier
     {
         bool hasPrefix = data.Length > AppxP7xMagic.Length
             && data.AsSpan(0, AppxP7xMagic.Length).SequenceEqual(AppxP7xMagic);
-        byte[] p7xBytes = hasPrefix ? data[AppxP7xMagic.Length..] : data;
-        return p7xBytes;
+        return hasPrefix ? data[AppxP7xMagic.Length..] : data;
     }
 }
