@@ -14,7 +14,7 @@ namespace TallaVik.Antivirus.WindowsService.Helpers
     internal static class ActiveUserSession
     {
         /// <summary>Session id that means "none", a background process or one with no interactive session. Matches C++ MAXDWORD.</summary>
-        private const uint InvalidSessionId = 0xFFFFFFFF;
+        internal const uint InvalidSessionId = 0xFFFFFFFF;
         /// <see href="https://learn.microsoft.com/en-us/windows/win32/api/wtsapi32/nf-wtsapi32-wtsqueryusertoken">WTSQueryUserToken</see>
         [DllImport("Wtsapi32.dll", SetLastError = true)]
         private static extern bool WTSQueryUserToken(uint sessionId, out IntPtr phToken);

@@ -233,7 +233,7 @@ namespace TallaVik.Antivirus.WindowsService.Helpers
             var sessionId = WTSGetActiveConsoleSessionId();
             // Session 0 and the no-console sentinel are skipped; the probe token is closed at once
             // and re-queried by the caller.
-            if (sessionId != 0xFFFFFFFF && sessionId != 0 && WTSQueryUserToken(sessionId, out var token))
+            if (sessionId != ActiveUserSession.InvalidSessionId && sessionId != 0 && WTSQueryUserToken(sessionId, out var token))
             {
                 CloseHandle(token);
                 return sessionId;
@@ -253,7 +253,7 @@ namespace TallaVik.Antivirus.WindowsService.Helpers
                     ref count
                 ))
             {
-                return 0xFFFFFFFF;
+                return ActiveUserSession.InvalidSessionId;
             }
             var current = pSessionInfo;
 
@@ -273,7 +273,7 @@ namespace TallaVik.Antivirus.WindowsService.Helpers
             }
 
             WTSFreeMemory(pSessionInfo);
-            return 0xFFFFFFFF;
+            return ActiveUserSession.InvalidSessionId;
         }
 
         private static bool RunUpdaterAsActiveUser(string arguments, ILogger logger)
@@ -282,7 +282,7 @@ namespace TallaVik.Antivirus.WindowsService.Helpers
 
             // Without an interactive user session the updater cannot run, so the update is refused
             // rather than run in session 0.
-            if (userSessionId == 0xFFFFFFFF)
+            if (userSessionId == ActiveUserSession.InvalidSessionId)
             {
                 logger.LogWarning("No active user found to perform Update");
                 return false;
